@@ -413,7 +413,8 @@ namespace HextechAugments
             // The cards plus about 120 px of buttons and hints must fit on screen. At H = 600 the
             // row moves up to max(60, 22) = 60. At H = 720 it stays at 122.4.
             if (cardY + CardH + 120f > H) cardY = Mathf.Max(H * 0.10f, H - CardH - 130f);
-            for (int i = 0; i < n; i++)
+            // A click on a card empties cards through Choose, so the bound is read each pass.
+            for (int i = 0; i < cards.Length; i++)
                 DrawCard(i, cards[i], new Rect(startX + i * (CardW + CardGap), cardY, CardW, CardH));
 
             // 每张卡正下方单独的 “刷新” 按钮，只刷新该张（消耗一次）

@@ -62,9 +62,9 @@ namespace HextechAugments
             return fr > 0.01f ? fr : 1f;
         }
         /// <summary>
-        /// Acts only while the skill has no stock. It moves the stopwatch back by pct of the
-        /// interval, floored at zero; an 8 s interval with pct 0.25 shifts it by 2 s. Slot 0..3 is
-        /// primary..special.
+        /// Acts only while the skill has no stock. It moves the stopwatch forward by pct of the
+        /// interval, capped at the full interval; an 8 s interval with pct 0.25 shifts it by 2 s.
+        /// Slot 0..3 is primary..special.
         /// </summary>
         public static void RefundCooldown(CharacterBody body, int slot, float pct)
         {
@@ -72,7 +72,7 @@ namespace HextechAugments
             GenericSkill skill = SkillAt(body, slot);
             if (skill == null || skill.stock > 0) return;
             float tick = RechargeInterval(skill);
-            skill.rechargeStopwatch = Mathf.Max(0f, skill.rechargeStopwatch - tick * pct);
+            skill.rechargeStopwatch = Mathf.Min(tick, skill.rechargeStopwatch + tick * pct);
         }
         public static void ResetSkill(CharacterBody body, int slot)
         {
@@ -120,7 +120,8 @@ namespace HextechAugments
             }
             state.castWatchInit = true;
             HexAgg pa = HexAggs.Get(state);
-            if (pa != null && pa.castBlastPct > 0f) state.impactPending = true;
+            // Armed only on the tick that counted a cast, so one cast gives one blast.
+            if (pa != null && pa.castBlastPct > 0f && state.castAt == Time.time) state.impactPending = true;
         }
         /// <summary>
         /// Static, so pruning is shared by all players and runs at most every 5 s in total.

@@ -4,8 +4,6 @@ using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
 using RoR2;
-using RoR2.UI;
-using RoR2.Networking;
 
 namespace HextechAugments
 {
