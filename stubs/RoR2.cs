@@ -45,7 +45,8 @@ namespace RoR2
         void OnDestroy() { instances.Remove(this); }
 
         /// <summary>
-        /// Every stat starts again from the base values, so nothing added later compounds.
+        /// Every stat starts again from the base values, so nothing added later compounds. Health
+        /// is kept within maxHealth each frame (HealthComponent.FixedUpdate), after the patches.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void RecalculateStats()
@@ -59,8 +60,6 @@ namespace RoR2
             armor = baseArmor;
             regen = baseRegen;
             critMultiplier = 2f;
-            var hc = healthComponent;
-            if (hc != null && hc.health > maxHealth) hc.health = maxHealth;
         }
     }
 
@@ -71,6 +70,11 @@ namespace RoR2
         public bool alive => health > 0f;
 
         public void AddBarrier(float value) { barrier += value; }
+
+        public void FixedUpdate()
+        {
+            if (health > body.maxHealth) health = body.maxHealth;
+        }
 
         /// <summary>Barrier goes first, then shield, then health; at zero health the body dies.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -102,6 +102,7 @@ namespace Game
             Time.time += dt;
             if (run != null) run.fixedTime += dt;
             if (player != null) foreach (var s in Skills) s.RunRecharge(dt);
+            foreach (var b in CharacterBody.readOnlyInstancesList) b.healthComponent.FixedUpdate();
             plugin.SendMessage("Update");
             Input.keysDown.Clear();
             Gui(EventType.Repaint);
