@@ -445,8 +445,9 @@ namespace HextechAugments
                 if (body == null || !body.healthComponent.alive || exclude.Contains(body))
                     continue;
                 var t = body.teamComponent;
-                // Bodies without a team component, and the center's own team, are never chosen.
-                if (t == null || team == null || t.teamIndex == team.teamIndex)
+                // Only the center's teammates, the attacker's enemies, are chosen; bodies without a
+                // team component never are.
+                if (t == null || team == null || t.teamIndex != team.teamIndex)
                     continue;
                 float sq = (body.corePosition - center.corePosition).sqrMagnitude;
                 // Strict comparison keeps the earliest body in list order on ties.
@@ -471,7 +472,8 @@ namespace HextechAugments
                 if (body == null || body == center || !body.healthComponent.alive)
                     continue;
                 var t = body.teamComponent;
-                if (t == null || team == null || t.teamIndex == team.teamIndex)
+                // The victim's teammates burn, not the attacker's.
+                if (t == null || team == null || t.teamIndex != team.teamIndex)
                     continue;
                 if ((body.corePosition - center.corePosition).sqrMagnitude > sq)
                     continue;

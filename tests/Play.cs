@@ -47,24 +47,36 @@ static class Play
         return ("{'id':'" + id + "','name':'" + id + "','tier':'" + tier + "','desc':'desc " + id + "','impl':true" + more + ",'fx':{" + fx + "}}").Replace('\'', '"');
     }
 
-    /// <summary>A new run whose catalog holds just these items (the shipped one when none).</summary>
+    /// <summary>Loads a catalog of just these items (the shipped one when none).</summary>
+    public static void Load(params string[] items)
+    {
+        Catalog(items.Length == 0 ? Shipped : "{\"items\":[" + string.Join(",", items) + "]}");
+        AugmentCatalog.Load();
+    }
+
+    /// <summary>A new run with a catalog of just these items, one frame in.</summary>
     public static World Run(params string[] items)
     {
         var w = World;
-        Catalog(items.Length == 0 ? Shipped : "{\"items\":[" + string.Join(",", items) + "]}");
-        AugmentCatalog.Load();
+        Load(items);
         Do("run", "wait 0.03");
         return w;
     }
 
     public static string Do(params string[] commands)
     {
+        return Capture(() => { foreach (var c in commands) World.Command(c); });
+    }
+
+    /// <summary>What the action prints: chat and log lines.</summary>
+    public static string Capture(Action action)
+    {
         var old = Console.Out;
         var text = new StringWriter();
         Console.SetOut(text);
         try
         {
-            foreach (var c in commands) World.Command(c);
+            action();
         }
         finally
         {
