@@ -143,6 +143,8 @@ namespace HextechAugments
         // 总是放开鼠标；单人才暂停，联机（多玩家）不暂停，避免把游戏弄崩。
         private static void OpenPanel()
         {
+            // The report gives back its pause and cursor first, so this panel takes them over.
+            OwnedList.Close();
             Open = true;
             // Only the cursor state from before the first open is saved. It stays saved until
             // RestoreCursor clears the flag.

@@ -151,8 +151,8 @@ namespace HextechAugments
         {
             if (!Enabled) return;
             ChoiceUI.Draw();
-            // While the choosing screen is open the report closes itself instead of drawing.
-            OwnedList.Draw();
+            // The report is not drawn while the choosing screen is open.
+            if (!ChoiceUI.Open) OwnedList.Draw();
         }
     }
 }

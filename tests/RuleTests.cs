@@ -217,6 +217,7 @@ public class RuleTests
         Do("level 3", "wait 0.1");
         Assert.True(ChoiceUI.Open);
         Assert.False(OwnedList.Open);
+        Assert.Equal(0f, Time.timeScale);
         Click("X");
         Do("key Escape");
         Assert.False(OwnedList.Open);
