@@ -122,8 +122,8 @@ namespace HextechAugments
             if (cards.Length == 0) return BeginPick(state, state.pendingIsOpening);
             Owner = state;
             isOpening = state.pendingIsOpening;
-            // 按当前名额重算 pickIndex；重新打开时不递增名额
-            pickIndex = state.levelPicks + 1;
+            // 按当前名额重算 pickIndex；重新打开时不递增名额，额外选择不占名额
+            pickIndex = state.pendingIsBonus ? state.levelPicks : state.levelPicks + 1;
             SetupFlip(cards.Length, true);
             OpenPanel();
             return true;
@@ -223,9 +223,11 @@ namespace HextechAugments
             if (st == null || st.rerollsLeft <= 0) return;
             if (index < 0 || index >= cards.Length) return;
             var exclude = new List<string>();
-            // The other cards are excluded here. RollOne excludes the card being replaced itself,
-            // so the new card differs from all three.
+            // The other cards, and any new one still turning over in their slots, are excluded
+            // here. RollOne excludes the card being replaced itself, so the new card differs from
+            // all three.
             for (int i = 0; i < cards.Length; i++) if (i != index && cards[i] != null) exclude.Add(cards[i].id);
+            for (int i = 0; i < swapTo.Length; i++) if (i != index && swapTo[i] != null) exclude.Add(swapTo[i].id);
             var nc = Roller.RollOne(st, exclude, cards[index]);
             // When no other candidate exists, no reroll is spent.
             if (nc == null) return;
@@ -352,7 +354,7 @@ namespace HextechAugments
             Fill(new Rect(r.xMax - w, r.y, w, r.height), c);
         }
 
-        // 面板关闭但仍有待选时，显示一个提示图标，按 H 打开
+        // 面板关闭但仍有待选时，显示一个提示图标，按重开键打开
         public static void Draw()
         {
             // Cursor visibility and lock are applied again on every draw while open, not only when
@@ -377,7 +379,7 @@ namespace HextechAugments
             var gem = new GUIStyle(indStyle) { fontSize = 22, alignment = TextAnchor.MiddleCenter };
             GUI.Label(new Rect(box.x, box.y + 12f, box.width, 34f), "海克斯", gem);
             GUI.Label(new Rect(box.x, box.y + 46f, box.width, 18f), "待选 1 个", indStyle);
-            GUI.Label(new Rect(box.x, box.yMax + 4f, box.width, 18f), "按 H 打开", hintStyle);
+            GUI.Label(new Rect(box.x, box.yMax + 4f, box.width, 18f), "按 " + HextechPlugin.ReopenKey + " 打开", hintStyle);
             if (GUI.Button(box, GUIContent.none, GUIStyle.none)) Reopen(state);
             if (!Open && GUI.Button(new Rect(box.x, box.yMax + CardGap, box.width, 20f), GUIContent.none, GUIStyle.none))
                 Reopen(state);

@@ -159,9 +159,10 @@ namespace HextechAugments
         // Called once per damage event.
         public static void OnHit(CharacterBody attacker, CharacterBody victim, DamageInfo info)
         {
-            // Cleared by ExtraDamage while it calls TakeDamage, so the extra hit does not re-enter
-            // the reaction pipeline.
-            if (applyingExtra)
+            // Set by ExtraDamage while it calls TakeDamage, so the extra hit does not re-enter
+            // the reaction pipeline. The plug-in's other attacks carry procCoefficient 0 for the
+            // same end.
+            if (applyingExtra || info.procCoefficient == 0f)
                 return;
             if (attacker == null || victim == null)
                 return;
@@ -289,7 +290,7 @@ namespace HextechAugments
         // special bonus, applied on every damage event.
         public static void OnDamageDealt(CharacterBody attacker, CharacterBody victim, DamageInfo info)
         {
-            if (applyingExtra)
+            if (applyingExtra || info.procCoefficient == 0f)
                 return;
             if (attacker == null || victim == null)
                 return;

@@ -85,7 +85,7 @@ namespace HextechAugments
             // Outside a run, all UI and per-player state is dropped so the next run starts fresh.
             if (Run.instance == null)
             {
-                if (ChoiceUI.Open) ChoiceUI.Abort();
+                ChoiceUI.Abort();
                 OwnedList.Close();
                 ChoiceUI.PendingState = null;
                 HexStates.Clear();

@@ -195,11 +195,12 @@ namespace HextechAugments
             // trailing), or the scroll range will not match the drawn content.
             float contentH = Measure(owned, unowned, cols, area.width);
             float maxScroll = Mathf.Max(0f, contentH - area.height);
-            // The wheel only scrolls while the mouse is over the area, 34 px per unit. Use() stops
-            // the event reaching other GUI code.
+            // The wheel only scrolls while the mouse is over the area, 34 px per unit; turned up
+            // (a positive delta) it moves toward the top. Use() stops the event reaching other
+            // GUI code.
             if (area.Contains(Event.current.mousePosition) && Event.current.type == EventType.ScrollWheel)
             {
-                scroll += Input.mouseScrollDelta.y * 34f;
+                scroll -= Input.mouseScrollDelta.y * 34f;
                 Event.current.Use();
             }
             // Clamped every frame, so a shrinking list or a resized screen pulls the scroll back

@@ -24,8 +24,8 @@ namespace HextechAugments
     internal static class PatchTakeDamage
     {
         /// <summary>
-        /// Returning false skips the original TakeDamage. Postfixes still run, so OnDamaged and
-        /// OnDamageDealt also see blocked hits.
+        /// Returning false skips the original TakeDamage. Postfixes still run, so OnDamageDealt
+        /// also sees blocked hits; OnDamaged does not.
         /// </summary>
         [HarmonyPrefix]
         public static bool Prefix(HealthComponent __instance)
@@ -38,11 +38,11 @@ namespace HextechAugments
             return true;
         }
 
-        // Let the runtime react after the damage call.
+        // Let the runtime react after the damage call, unless the call was skipped.
         [HarmonyPostfix]
-        public static void Postfix(HealthComponent __instance)
+        public static void Postfix(HealthComponent __instance, bool __runOriginal)
         {
-            if (!HextechPlugin.Enabled) return;
+            if (!HextechPlugin.Enabled || !__runOriginal) return;
             HexRuntime.OnDamaged(__instance);
         }
     }

@@ -77,8 +77,17 @@ namespace BepInEx.Configuration
             {
                 entries[i] = (section, key, entries[i].value, description);
                 string v = entries[i].value;
-                object value = typeof(T).IsEnum ? Enum.Parse(typeof(T), v, true) : Convert.ChangeType(v, typeof(T));
-                return new ConfigEntry<T> { Value = (T)value };
+                try
+                {
+                    object value = typeof(T).IsEnum ? Enum.Parse(typeof(T), v, true) : Convert.ChangeType(v, typeof(T));
+                    return new ConfigEntry<T> { Value = (T)value };
+                }
+                catch (Exception)
+                {
+                    // Like the loader, a value it can't read keeps the default.
+                    Console.WriteLine("[Warning:BepInEx] Config " + key + " = " + v + " can't be read; the default " + defaultValue + " is used");
+                    return new ConfigEntry<T> { Value = defaultValue };
+                }
             }
             entries.Add((section, key, defaultValue.ToString(), description));
             Save();

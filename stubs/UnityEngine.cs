@@ -27,10 +27,20 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>
+        /// Like the engine, an exception thrown by the callback is logged and the game goes on.
+        /// </summary>
         internal static void Call(Component c, string method)
         {
             var m = c.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
-            if (m != null) m.Invoke(c, null);
+            try
+            {
+                if (m != null) m.Invoke(c, null);
+            }
+            catch (TargetInvocationException e)
+            {
+                Console.WriteLine("[Error:Unity Log] " + e.InnerException);
+            }
         }
     }
 

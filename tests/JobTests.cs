@@ -29,15 +29,20 @@ public class JobTests
     [Fact]
     public void Job01_Load_WithoutCatalog_LogsError_NeverOffersPick()
     {
-        string output = Start("wait 12\nscreen\nquit\n", false, null);
+        string output = Start("wait 12\nscreen\nquit\n", null, null);
         Assert.Contains("[Error:Hextech Augments] 找不到 augments.json", output);
+        Assert.DoesNotContain("海克斯强化", output);
+        // A cut-off catalog throws inside Awake: the engine logs it and the game goes on.
+        output = Start("wait 12\nscreen\nstats\nquit\n", "{\"items\": [ {\"id\": ", null);
+        Assert.Contains("[Error:Unity Log]", output);
+        Assert.Contains("damage=12 ", output);
         Assert.DoesNotContain("海克斯强化", output);
     }
 
     [Fact]
     public void Job02_SwitchOff_NoPatchNoPick()
     {
-        string output = Start("wait 12\nscreen\nstats\nquit\n", true, "[General]\nEnabled = False\n");
+        string output = Start("wait 12\nscreen\nstats\nquit\n", Shipped, "[General]\nEnabled = False\n");
         Assert.Contains("已在配置中禁用", output);
         Assert.DoesNotContain("已加载", output);
         Assert.DoesNotContain("label", output);
@@ -142,7 +147,7 @@ public class JobTests
             ClickAt(stacker, "mouse");
             Assert.True(Shows("desc Stacker"));
             float y = GUI.records.Single(r => r.text == "Beta").rect.y;
-            Do("scroll 1");
+            Do("scroll -1");
             Assert.Equal(y - 34f, GUI.records.Single(r => r.text == "Beta").rect.y);
             Do("key I");
             Assert.False(OwnedList.Open);
@@ -184,10 +189,11 @@ public class JobTests
     [Fact]
     public void Job10_HitEffects_BurnSlowAndPrimaryBonus()
     {
-        var w = Own("Burner", Item("Burner", "Silver", "'burnStacksOnHit':1,'slowPctOnHit':0.5,'slowSeconds':2,'primaryExtraPct':0.5"), F1, F2);
+        var w = Own("Burner", Item("Burner", "Silver", "'burnStacksOnHit':1,'slowPctOnHit':0.5,'slowSeconds':2,'primaryExtraPct':0.5,'arrowOnHit':1"), F1, F2);
         Do("spawn 1", "hit m1 10");
         var m1 = w.enemies[0];
-        Assert.Equal(85f, m1.healthComponent.health);
+        // The arrow's own hit (12) gets neither the primary bonus nor a second burn.
+        Assert.Equal(73f, m1.healthComponent.health);
         Assert.Equal(1, m1.GetComponent<DotController>().GetStacks(DotController.DotIndex.Burn));
         Assert.Equal(3.5f, m1.moveSpeed);
         Do("wait 2.1");
@@ -203,6 +209,11 @@ public class JobTests
         Pick("Mender");
         Do("hurt 40");
         Assert.Equal(90f, w.player.healthComponent.health);
+        // A hit blocked while choosing heals nothing either.
+        Do("wait 1.1", "level 3", "wait 1");
+        float health = w.player.healthComponent.health;
+        Do("hurt 30");
+        Assert.Equal(health, w.player.healthComponent.health);
     }
 
     [Fact]
@@ -251,6 +262,10 @@ public class JobTests
         Assert.Equal(3, cards.Length);
         Assert.Contains("G1", cards);
         Assert.Contains("G2", cards);
+        Assert.True(Shows("第 0 / 6 次"));
+        Click("X");
+        Do("key H", "wait 1");
+        Assert.True(Shows("第 0 / 6 次"));
         Click("G1");
         Assert.Contains("G1", State.owned);
         Assert.Equal(0, State.bonusPicksLeft);
@@ -282,6 +297,12 @@ public class JobTests
         Assert.False(ChoiceUI.Open);
         Assert.Null(HexStates.Get(master));
         Do("run", "wait 11");
+        Assert.True(ChoiceUI.Open);
+        // A pick put off is dropped with the run too.
+        Click("X");
+        Do("end", "run", "wait 5");
+        Assert.False(Shows("待选 1 个"));
+        Do("wait 6");
         Assert.True(ChoiceUI.Open);
         Do("quit", "spawn 1", "hit m1 200");
         Assert.False(ChoiceUI.Open);

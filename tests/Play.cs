@@ -127,12 +127,12 @@ static class Play
     }
 
     /// <summary>stubs/Game as its own process in a new game folder.</summary>
-    public static string Start(string input, bool catalog, string config)
+    public static string Start(string input, string catalog, string config)
     {
         var dir = Directory.CreateTempSubdirectory("hextech-game").FullName;
         foreach (var f in new[] { "Game.dll", "Game.runtimeconfig.json", "Game.deps.json", "HextechAugments.dll", "Stubs.dll", "0Harmony.dll" })
             File.Copy(Path.Combine(Dir, f), Path.Combine(dir, f));
-        if (catalog) File.WriteAllText(Path.Combine(dir, "augments.json"), Shipped);
+        if (catalog != null) File.WriteAllText(Path.Combine(dir, "augments.json"), catalog);
         if (config != null)
         {
             Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));

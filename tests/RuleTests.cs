@@ -47,7 +47,7 @@ public class RuleTests
     }
 
     [Fact]
-    public void Reroll_WithNoOtherCandidate_SpendsNothing()
+    public void Reroll_WithNoOtherCandidate_NorOneStillTurning_SpendsNothing()
     {
         Run(Item("A", "Silver"), Item("B", "Silver"), Item("C", "Silver"));
         Do("wait 11");
@@ -56,6 +56,28 @@ public class RuleTests
         Do("wait 1");
         Assert.Equal(cards, Cards());
         Assert.Equal(3, State.rerollsLeft);
+
+        // The one candidate left is still turning over into the first slot: the second card
+        // keeps its own.
+        Run(Item("A", "Silver"), Item("B", "Silver"), Item("C", "Silver"), Item("D", "Silver"));
+        Do("wait 11");
+        var arrows = GUI.records.Where(r => r.kind == "button" && r.rect.width == 96f).OrderBy(r => r.rect.x).ToArray();
+        ClickAt(arrows[0]);
+        ClickAt(arrows[1]);
+        Do("wait 1");
+        Assert.Equal(3, Cards().Distinct().Count());
+        Assert.Equal(2, State.rerollsLeft);
+    }
+
+    [Fact]
+    public void Config_HintNamesTheReopenKey_UnreadableValueKeepsDefault()
+    {
+        var x = new Rect(Screen.width - 76f, 36f, 44f, 44f).center;
+        string output = Start("wait 11\nclick " + x.x + " " + x.y + "\nscreen\nkey I\nscreen\nquit\n", Shipped, "[General]\nReopenKey = G\nListKey = Foo\n");
+        Assert.Contains("重开按键 = G", output);
+        Assert.Contains("按 G 打开", output);
+        Assert.Contains("[Warning:BepInEx]", output);
+        Assert.Contains("海克斯大全", output);
     }
 
     [Fact]
