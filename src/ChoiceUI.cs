@@ -117,9 +117,9 @@ namespace HextechAugments
         public static bool Reopen(HexState state)
         {
             if (state == null || !state.hasPending || Open) return false;
-            // After Abort the cards are gone, so a fresh batch is rolled. This can also use up
-            // upgradeNext in Roll.
-            if (cards.Length == 0) return BeginPick(state, state.pendingIsOpening);
+            // After Abort the cards are gone, so a fresh batch of the same kind is rolled. A level
+            // batch can also use up upgradeNext in Roll.
+            if (cards.Length == 0) return state.pendingIsBonus ? BeginBonusPick(state) : BeginPick(state, state.pendingIsOpening);
             Owner = state;
             isOpening = state.pendingIsOpening;
             // 按当前名额重算 pickIndex；重新打开时不递增名额，额外选择不占名额

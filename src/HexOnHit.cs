@@ -189,12 +189,11 @@ namespace HextechAugments
 
             var attGo = attacker.gameObject;
             var vicGo = victim.gameObject;
-            // Burn and bleed are applied only when the victim already has a DotController.
-            bool hasDots = DotController.FindDotController(vicGo) != null;
-            if (hasDots && agg.burnStacks > 0)
+            // InflictDot gives a victim without a DotController its first one.
+            if (agg.burnStacks > 0)
                 DotController.InflictDot(vicGo, attGo, DotController.DotIndex.Burn,
                     BurnDuration, 1f, (uint)MaxDotStacks);
-            if (hasDots && agg.bleedStacks > 0)
+            if (agg.bleedStacks > 0)
                 DotController.InflictDot(vicGo, attGo, DotController.DotIndex.Bleed,
                     BleedDuration, 1f, (uint)MaxDotStacks);
 
@@ -309,7 +308,7 @@ namespace HextechAugments
                 ExtraDamage(attacker, victim, info, agg.equipDamageMult);
 
             // Junk Drawer Scissors: primary hits shred the target's max HP
-            if (agg.shredPctOnHit > 0f && IsPrimaryLike(info) && victim.healthComponent.alive)
+            if ((agg.shredPctOnHit > 0f || agg.shredPctBoss > 0f) && IsPrimaryLike(info) && victim.healthComponent.alive)
                 ShredMaxHealth(victim, victim.isBoss ? agg.shredPctBoss : agg.shredPctOnHit);
 
             // primary attack damage bonus (Hatred 10%, Gaze of the Deep 10%, Temporal Primary 20%)
@@ -478,10 +477,9 @@ namespace HextechAugments
                     continue;
                 if ((body.corePosition - center.corePosition).sqrMagnitude > sq)
                     continue;
-                if (DotController.FindDotController(body.gameObject) != null)
-                    DotController.InflictDot(body.gameObject,
-                        attacker != null ? attacker.gameObject : center.gameObject,
-                        DotController.DotIndex.Burn, BurnDuration, 1f, 1u);
+                DotController.InflictDot(body.gameObject,
+                    attacker != null ? attacker.gameObject : center.gameObject,
+                    DotController.DotIndex.Burn, BurnDuration, 1f, 1u);
             }
         }
 

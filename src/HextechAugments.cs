@@ -221,7 +221,8 @@ namespace HextechAugments
                 || a.arrowOnHit > 0f || a.explosionOnHit > 0f || a.equipDamageMult > 0f
                 || a.shredPctOnHit > 0f || a.chainOnHit > 0f || a.markBonusPct > 0f
                 || a.castBlastPct > 0f || a.primaryExtraPct > 0f || a.specialCrit
-                || a.slimeHealPct > 0f || a.slimeDamagePct > 0f || a.specialResetOnKill;
+                || a.slimeHealPct > 0f || a.slimeDamagePct > 0f || a.specialResetOnKill
+                || a.shredPctBoss > 0f;
 
             state.agg = a;
             state.aggStamp = state.ownedStamp;

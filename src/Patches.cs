@@ -24,8 +24,8 @@ namespace HextechAugments
     internal static class PatchTakeDamage
     {
         /// <summary>
-        /// Returning false skips the original TakeDamage. Postfixes still run, so OnDamageDealt
-        /// also sees blocked hits; OnDamaged does not.
+        /// Returning false skips the original TakeDamage. The other patches still run and read
+        /// __runOriginal, so neither the on-hit reactions nor OnDamaged see a blocked hit.
         /// </summary>
         [HarmonyPrefix]
         public static bool Prefix(HealthComponent __instance)
@@ -48,16 +48,17 @@ namespace HextechAugments
     }
 
     /// <summary>
-    /// A second patch on the same method with no priority set. Its order relative to the immunity
-    /// prefix is not fixed here.
+    /// A second patch on the same method. Its prefix runs after the immunity prefix, so both
+    /// halves know whether the hit was blocked.
     /// </summary>
     [HarmonyPatch(typeof(HealthComponent), "TakeDamage")]
     internal static class PatchOnHitEffects
     {
         [HarmonyPrefix]
-        public static void Prefix(HealthComponent __instance, DamageInfo damageInfo)
+        [HarmonyPriority(Priority.Low)]
+        public static void Prefix(HealthComponent __instance, DamageInfo damageInfo, bool __runOriginal)
         {
-            if (!HextechPlugin.Enabled) return;
+            if (!HextechPlugin.Enabled || !__runOriginal) return;
             if (__instance == null) return;
             var victim = __instance.body;
             // Hits without an attacker object, or whose attacker has no CharacterBody, get no
@@ -70,10 +71,10 @@ namespace HextechAugments
 
         // Postfix: the damage has already been applied to the victim.
         [HarmonyPostfix]
-        public static void Postfix(HealthComponent __instance, DamageInfo damageInfo)
+        public static void Postfix(HealthComponent __instance, DamageInfo damageInfo, bool __runOriginal)
         {
             // The checks are repeated because nothing is carried over from the prefix.
-            if (!HextechPlugin.Enabled) return;
+            if (!HextechPlugin.Enabled || !__runOriginal) return;
             if (__instance == null) return;
             var victim = __instance.body;
             if (victim == null || damageInfo.attacker == null) return;

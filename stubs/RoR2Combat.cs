@@ -122,11 +122,13 @@ namespace RoR2
             return victim != null ? victim.GetComponent<DotController>() : null;
         }
 
-        /// <summary>Adds one stack for its duration, up to maxStacks live stacks of that kind.</summary>
+        /// <summary>Adds one stack for its duration, up to maxStacks live stacks of that kind; the
+        /// first one gives the victim its controller.</summary>
         public static void InflictDot(GameObject victim, GameObject attacker, DotIndex index, float duration, float damageMultiplier, uint maxStacks)
         {
-            var dc = FindDotController(victim);
-            if (dc == null || dc.GetStacks(index) >= maxStacks) return;
+            if (victim == null) return;
+            var dc = FindDotController(victim) ?? victim.AddComponent<DotController>();
+            if (dc.GetStacks(index) >= maxStacks) return;
             dc.stacks.Add((index, Time.time + duration));
         }
     }

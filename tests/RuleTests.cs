@@ -167,6 +167,12 @@ public class RuleTests
         Assert.Equal(900f, w.enemies[1].maxHealth, 3);
         HexOnHit.ShredMaxHealth(w.player, 0.5f);
         Assert.Equal(110f, w.player.maxHealth);
+
+        // A title that shreds bosses alone still shreds them, and no one else.
+        w = Own("BossShred", Item("BossShred", "Silver", "'shredPctBoss':0.1"), F1, F2);
+        Do("spawn 1", "spawn 1 boss", "hit m1 1", "hit m2 1");
+        Assert.Equal(100f, w.enemies[0].maxHealth);
+        Assert.Equal(900f, w.enemies[1].maxHealth, 3);
     }
 
     [Fact]

@@ -238,7 +238,6 @@ namespace Game
             int i = enemies.Count + 1;
             var e = NewBody("m" + i, TeamIndex.Monster, new Vector3(0f, 0f, 5f * i), null, boss ? 1000f : 100f, 10f);
             e.isBoss = boss;
-            e.gameObject.AddComponent<DotController>();
             e.gameObject.AddComponent<DeathRewards>().goldReward = boss ? 200u : 20u;
             enemies.Add(e);
             Console.WriteLine(e.gameObject.name + (boss ? " (boss) " : " ") + Health(e));
