@@ -119,9 +119,9 @@ namespace HextechAugments
                 }
             }
             state.castWatchInit = true;
-            HexAgg pa = HexAggs.Get(state);
+            HexAgg agg = HexAggs.Get(state);
             // Armed only on the tick that counted a cast, so one cast gives one blast.
-            if (pa != null && pa.castBlastPct > 0f && state.castAt == Time.time) state.impactPending = true;
+            if (agg != null && agg.castBlastPct > 0f && state.castAt == Time.time) state.impactPending = true;
         }
         /// <summary>
         /// Static, so pruning is shared by all players and runs at most every 5 s in total.

@@ -95,100 +95,100 @@ namespace HextechAugments
         // Merge of one owned augment's fx into the aggregate. Called per owned entry.
         static void Fold(HexAgg a, HexState state, string id, AugmentDef d)
         {
-            var g = d.fx;
+            var fx = d.fx;
 
             // --- per-augment plain additions ---
-            a.damageMult       += g.damageMult;
-            a.healthMult       += g.healthMult;
-            a.moveSpeedMult    += g.moveSpeedMult;
-            a.attackSpeedMult  += g.attackSpeedMult;
-            a.critAdd          += g.critAdd;
-            a.armorAdd         += g.armorAdd;
-            a.armorFromCrit    += g.armorFromCrit;
-            a.damageFromMoveSpeed += g.damageFromMoveSpeed;
-            a.regenMult        += g.regenMult;
-            a.perSilver        += g.damageMultPerSilver;
-            a.shieldPerLevel   += g.shieldPerLevel;
-            a.critMultAdd      += g.critMultAdd;
+            a.damageMult       += fx.damageMult;
+            a.healthMult       += fx.healthMult;
+            a.moveSpeedMult    += fx.moveSpeedMult;
+            a.attackSpeedMult  += fx.attackSpeedMult;
+            a.critAdd          += fx.critAdd;
+            a.armorAdd         += fx.armorAdd;
+            a.armorFromCrit    += fx.armorFromCrit;
+            a.damageFromMoveSpeed += fx.damageFromMoveSpeed;
+            a.regenMult        += fx.regenMult;
+            a.perSilver        += fx.damageMultPerSilver;
+            a.shieldPerLevel   += fx.shieldPerLevel;
+            a.critMultAdd      += fx.critMultAdd;
 
             // --- stack-aware per-augment requirements (damage/health mult per stack) ---
             int stacks = HexStates.Stacks(state, d);
-            a.healthMult  += g.healthMultPerStack * stacks;
-            a.damageMult  += g.damageMultPerStack * stacks;
+            a.healthMult  += fx.healthMultPerStack * stacks;
+            a.damageMult  += fx.damageMultPerStack * stacks;
 
             // --- per-augment max-health cost ---
-            if (g.maxHealthCostPct > 0f && state.Counter(id) >= 0)
-            { a.capPenalty += g.maxHealthCostPct; }
+            if (fx.maxHealthCostPct > 0f && state.Counter(id) >= 0)
+            { a.capPenalty += fx.maxHealthCostPct; }
 
             // --- minion-owner ---
-            a.minionDamageMult   += g.minionDamageMult;
-            a.minionHealthMult   += g.minionHealthMult;
+            a.minionDamageMult   += fx.minionDamageMult;
+            a.minionHealthMult   += fx.minionHealthMult;
 
             // --- on-hit collected ---
-            a.burnStacks        += g.burnStacksOnHit;
-            a.bleedStacks       += g.bleedStacksOnHit;
+            a.burnStacks        += fx.burnStacksOnHit;
+            a.bleedStacks       += fx.bleedStacksOnHit;
             // slow: take max (different sources shouldn't compound)
-            if (g.slowPctOnHit > a.slowPctOnHit) { a.slowPctOnHit = g.slowPctOnHit; a.slowSeconds = Mathf.Max(a.slowSeconds, g.slowSeconds); }
-            a.arrowOnHit        += g.arrowOnHit;
+            if (fx.slowPctOnHit > a.slowPctOnHit) { a.slowPctOnHit = fx.slowPctOnHit; a.slowSeconds = Mathf.Max(a.slowSeconds, fx.slowSeconds); }
+            a.arrowOnHit        += fx.arrowOnHit;
             // Radius comes from the strongest explosion source. Explosion burn stacks are added
             // only when a source raises the explosion damage, so a weaker or equal source
             // contributes no burn.
-            if (g.explosionOnHit > a.explosionOnHit)
+            if (fx.explosionOnHit > a.explosionOnHit)
             {
-                a.explosionOnHit = g.explosionOnHit;
-                a.explosionRadius = g.explosionRadius;
-                a.explosionBurnStacks += g.explosionBurnStacks;
+                a.explosionOnHit = fx.explosionOnHit;
+                a.explosionRadius = fx.explosionRadius;
+                a.explosionBurnStacks += fx.explosionBurnStacks;
             }
-            a.equipDamageMult   += g.equipDamageMult;
-            a.shredPctOnHit     += g.shredPctOnHit;
-            if (g.shredPctBoss > a.shredPctBoss) a.shredPctBoss = g.shredPctBoss;
-            a.chainOnHit        += g.chainOnHit;
-            if (g.chainJumps > a.chainJumps) a.chainJumps = g.chainJumps;
-            if (g.chainSlowPct > a.chainSlowPct)
+            a.equipDamageMult   += fx.equipDamageMult;
+            a.shredPctOnHit     += fx.shredPctOnHit;
+            if (fx.shredPctBoss > a.shredPctBoss) a.shredPctBoss = fx.shredPctBoss;
+            a.chainOnHit        += fx.chainOnHit;
+            if (fx.chainJumps > a.chainJumps) a.chainJumps = fx.chainJumps;
+            if (fx.chainSlowPct > a.chainSlowPct)
             {
-                a.chainSlowPct = g.chainSlowPct;
-                a.chainSlowSeconds = Mathf.Max(a.chainSlowSeconds, g.chainSlowSeconds);
+                a.chainSlowPct = fx.chainSlowPct;
+                a.chainSlowSeconds = Mathf.Max(a.chainSlowSeconds, fx.chainSlowSeconds);
             }
-            if (g.chainInterval > a.chainInterval) a.chainInterval = g.chainInterval;
-            a.cooldownPctOnKill += g.cooldownPctOnKill;
+            if (fx.chainInterval > a.chainInterval) a.chainInterval = fx.chainInterval;
+            a.cooldownPctOnKill += fx.cooldownPctOnKill;
 
             // --- conditional crits ---
-            a.specialCrit |= g.specialCrit;
-            a.specialResetOnKill |= g.specialResetOnKill;
-            a.specialBonusPerStack += g.specialBonusPerStack;
-            if (g.specialMaxStacks > a.specialMaxStacks) a.specialMaxStacks = g.specialMaxStacks;
+            a.specialCrit |= fx.specialCrit;
+            a.specialResetOnKill |= fx.specialResetOnKill;
+            a.specialBonusPerStack += fx.specialBonusPerStack;
+            if (fx.specialMaxStacks > a.specialMaxStacks) a.specialMaxStacks = fx.specialMaxStacks;
 
             // --- armor-gated ---
-            a.armorMultAdd      += g.armorMultAdd;
-            a.armorLowHealthAdd += g.armorLowHealthAdd;
-            a.armorMoveSpeedGate += g.armorMoveSpeedGate;
-            if (g.lowHealthThreshold > a.lowHealthThreshold) a.lowHealthThreshold = g.lowHealthThreshold;
+            a.armorMultAdd      += fx.armorMultAdd;
+            a.armorLowHealthAdd += fx.armorLowHealthAdd;
+            a.armorMoveSpeedGate += fx.armorMoveSpeedGate;
+            if (fx.lowHealthThreshold > a.lowHealthThreshold) a.lowHealthThreshold = fx.lowHealthThreshold;
 
             // --- low-health rescue ---
-            a.rescueHealPct += g.rescueHealPct;
-            if (g.rescueCooldown > a.rescueCooldown) a.rescueCooldown = g.rescueCooldown;
-            if (g.rescueRadius > a.rescueRadius) a.rescueRadius = g.rescueRadius;
+            a.rescueHealPct += fx.rescueHealPct;
+            if (fx.rescueCooldown > a.rescueCooldown) a.rescueCooldown = fx.rescueCooldown;
+            if (fx.rescueRadius > a.rescueRadius) a.rescueRadius = fx.rescueRadius;
 
             // --- active payoffs ---
-            a.castBlastPct += g.castBlastPct;
-            if (g.castBlastRadius > a.castBlastRadius) a.castBlastRadius = g.castBlastRadius;
-            a.castBlastArmorScale += g.castBlastArmorScale;
-            if (g.markDuration > a.markDuration) a.markDuration = g.markDuration;
-            a.markBonusPct += g.markBonusPct;
-            a.markCooldownPct += g.markCooldownPct;
-            a.primaryExtraPct += g.primaryExtraPct;
+            a.castBlastPct += fx.castBlastPct;
+            if (fx.castBlastRadius > a.castBlastRadius) a.castBlastRadius = fx.castBlastRadius;
+            a.castBlastArmorScale += fx.castBlastArmorScale;
+            if (fx.markDuration > a.markDuration) a.markDuration = fx.markDuration;
+            a.markBonusPct += fx.markBonusPct;
+            a.markCooldownPct += fx.markCooldownPct;
+            a.primaryExtraPct += fx.primaryExtraPct;
 
             // --- slime puddle ---
             // slimeSeconds: keep the shortest non-zero value found on any owned slime augment.
-            if (g.slimeSeconds > 0f)
+            if (fx.slimeSeconds > 0f)
             {
                 // Zero means no slime augment set a lifetime, so the first non-zero value is taken
                 // even though it is larger than zero.
-                if (a.slimeSeconds <= 0f || g.slimeSeconds < a.slimeSeconds) a.slimeSeconds = g.slimeSeconds;
+                if (a.slimeSeconds <= 0f || fx.slimeSeconds < a.slimeSeconds) a.slimeSeconds = fx.slimeSeconds;
             }
-            if (g.slimeRadius > a.slimeRadius) a.slimeRadius = g.slimeRadius;
-            a.slimeDamagePct    += g.slimeDamagePct;
-            a.slimeHealPct      += g.slimeHealPct;
+            if (fx.slimeRadius > a.slimeRadius) a.slimeRadius = fx.slimeRadius;
+            a.slimeDamagePct    += fx.slimeDamagePct;
+            a.slimeHealPct      += fx.slimeHealPct;
         }
 
         public static HexAgg Get(HexState state)
@@ -198,11 +198,11 @@ namespace HextechAugments
                 return state.agg;
 
             var a = new HexAgg();
-            foreach (string c in state.owned)
+            foreach (string id in state.owned)
             {
-                var d = AugmentCatalog.Get(c);
+                var d = AugmentCatalog.Get(id);
                 if (d == null || d.fx == null) continue;
-                Fold(a, state, c, d);
+                Fold(a, state, id, d);
             }
             // Fold takes the highest threshold seen, so 0.4 applies only when no owned augment
             // sets one.
@@ -349,8 +349,8 @@ namespace HextechAugments
                 Set(setMoveSpeed, body, Mathf.Max(0f, body.moveSpeed * (1f + a.armorMoveSpeedGate)));
 
             // --- shield: per-level plus flat bonus ---
-            float deshield = a.shieldPerLevel * body.level + state.bonusShield;
-            if (deshield != 0f) Set(setMaxShield, body, Mathf.Max(0f, body.maxShield + deshield));
+            float shieldBonus = a.shieldPerLevel * body.level + state.bonusShield;
+            if (shieldBonus != 0f) Set(setMaxShield, body, Mathf.Max(0f, body.maxShield + shieldBonus));
 
             // --- crit damage multiplier ---
             if (a.critMultAdd != 0f)
