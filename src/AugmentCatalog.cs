@@ -27,17 +27,16 @@ namespace HextechAugments
         public float healthMultPerStack;
         public float damageMultPerStack;
         public bool stackDoubler;
-        // v2 个人（本次集合）
+        // 个人（本次集合）
         public float healPctMaxOnKill;          // 杀怪回血：你的最大生命值的 %
         public float shieldPctMaxOnKill;        // 杀怪获得护盾：%（持续 5 秒，反复刷新）
         public float healPctMissingOnDamaged;   // 受伤立即回复 你的已损失生命值 %
         public float moneyPctOnKill;            // 杀怪 +金钱：% 当前金钱（同怪免疫）
         public float shieldPerLevel;            // 等级护盾：每级护盾
         public float damageMultPerSilver;       // 金钱提升伤害：每 100 金+ %
-        // v2 环境（降低效果）
+        // 环境（降低效果）
         public float minionDamageMult;          // 降低仆伤害：×0.2
         public float minionHealthMult;          // 降低仆生命：×0.3
-        // v2 新增
         public int burnStacksOnHit;             // 被击命中→燎痕层数
         public int bleedStacksOnHit;            // 被击命中→流血层数
         public float slowPctOnHit;              // 被击减速目标：最大 %
@@ -46,7 +45,7 @@ namespace HextechAugments
         public float explosionOnHit;            // 被击爆炸：你的伤害 %（每颗敌人每 3 秒）
         public float explosionRadius;
         public int explosionBurnStacks;         // 被击爆炸附加燎痕层数
-        // v002 个人
+        // 个人
         public float critMultAdd;           // 暴击伤害：+ %
         public float equipDamageMult;       // 使用物品伤害：×（不含野心药剂/生命三物品）
         public int rerollBonus;             // 刷新额外次数
@@ -62,7 +61,7 @@ namespace HextechAugments
         public int extraPickCount;          // 选择额外次数（本次集合）
         public string extraPickTier;
         public int eggKills;                // 灵魂蛋（可持久化）
-        // v003 个人
+        // 个人
         public float chainOnHit;            // 连射电击：主目标伤害 % / 次（可持久化）
         public int chainJumps;
         public float chainSlowPct;
@@ -104,7 +103,7 @@ namespace HextechAugments
         public string desc;
         public bool impl;     // 为 true 才进池
         public bool hidden;   // 已下架、兼容“自选强化”异空间签名的旧档
-        public string[] tags; // v2：标签，用于 upgradeNextCandidates 的跨档分带
+        public string[] tags; // 标签，用于 upgradeNextCandidates 的跨档分带
         public AugmentFx fx = new AugmentFx();
     }
 

@@ -220,14 +220,14 @@ namespace HextechAugments
                     BurnAround(attacker, victim, radius);
             }
 
-            // Ludens chain lightning (2.0 only): jumps to nearby enemies with falloff + extra slow
+            // Ludens chain lightning: jumps to nearby enemies with falloff + extra slow
             if (agg.chainOnHit > 0f && Time.time >= state.chainAt)
             {
                 state.chainAt = Time.time + (agg.chainInterval > 0f ? agg.chainInterval : 0.6f);
                 ChainLightning(attacker, victim, agg);
             }
 
-            // Mortal Reminder lifesteal (2.0): heal % of max HP on hits
+            // Mortal Reminder lifesteal: heal % of max HP on hits
             if (agg.slimeHealPct > 0f && Time.time >= state.slimeHealAt)
             {
                 // Heals at most once per 0.5 s and never above max HP. For example, max HP 200 and
