@@ -398,7 +398,7 @@ namespace HextechAugments
             string heading = isOpening ? "海克斯强化 · 开局赠送" : "海克斯强化 · 三选一";
             GUI.Label(new Rect(0, H * 0.045f, W, 44f), heading, titleStyle);
             GUI.Label(new Rect(0, H * 0.045f + 46f, W, 24f),
-                isOpening ? "不占用升级名额" : "第 " + pickIndex + " / " + 6 + " 次",
+                isOpening ? "不占用升级名额" : "第 " + pickIndex + " / 6 次",
                 subStyle);
 
             // 右上角 X 关闭：只收起面板，不选海克斯（仍保留左侧续选入口）
