@@ -245,10 +245,7 @@ namespace HextechAugments
 
         private static float Measure(List<AugmentDef> owned, List<AugmentDef> unowned, int cols, float width)
         {
-            float h = 0f;
-            h += SectionHeight(owned, cols);
-            h += SectionHeight(unowned, cols);
-            return h;
+            return SectionHeight(owned, cols) + SectionHeight(unowned, cols);
         }
 
         private static float SectionHeight(List<AugmentDef> items, int cols)
